@@ -105,7 +105,7 @@ namespace galmezo.HTML.Mail
                 foreach (Group group in match.Groups)
                 {
                     string url = group.Captures[0].Value;
-                    if (!url.Contains("src="))
+                    if (!url.Contains("src=", StringComparison.OrdinalIgnoreCase))
                     {
                         imageSources.Add(url);
                     }
