@@ -159,12 +159,16 @@ namespace SendPdfViaMail
                             {
                                 SecureSocketOptions secureSocketOptions = SecureSocketOptions.None;
 
-                                // Auto lets MailKit choose the TLS mode from the port instead of
-                                // always forcing STARTTLS.
+                                // The TLS mode follows the port, as MailKit's Auto does, but TLS is
+                                // required: port 465 uses TLS on connect, any other port must offer
+                                // STARTTLS, or the connect fails.
                                 if (settings.UseStartTls == true)
-                                    secureSocketOptions = SecureSocketOptions.Auto;
+                                    secureSocketOptions = settings.Port == 465 ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls;
 
-                                client.Connect(settings.MailServer, settings.Port, secureSocketOptions);
+                                // After a failed login the client is still connected, so only
+                                // that login is tried again.
+                                if (!client.IsConnected)
+                                    client.Connect(settings.MailServer, settings.Port, secureSocketOptions);
 
                                 if (settings.UseAuthentication == true)
                                     client.Authenticate(settings.Username, settings.Password);

@@ -53,6 +53,11 @@ namespace SendPdfViaMail.Tests
             Assert.Equal("image/gif", message.BodyParts.Single(p => p.ContentId == "1").ContentType.MimeType);
             Assert.Single(server.ReceivedEmail, m => m.Subject == "Uw document");
             Assert.EndsWith(" ok\r\n", Log("PdfProcessor_"));
+
+            // STARTTLS asked for, but the server does not offer it: nothing goes out unencrypted.
+            WriteSettings(server.Configuration.Port, startTls: true);
+            Run("doc.pdf", "a@example.com", "", "settings.json");
+            Assert.Equal(2, server.ReceivedEmailCount);
         }
 
         [Fact]
@@ -123,12 +128,13 @@ namespace SendPdfViaMail.Tests
             Assert.Contains("Er worden minstens 2 parameters verwacht", output);
         }
 
-        private void WriteSettings(int port, string sendErrorsTo = "", bool protocolLogging = false)
+        private void WriteSettings(int port, string sendErrorsTo = "", bool protocolLogging = false, bool startTls = false)
         {
             var settings = new
             {
                 MailServer = "localhost",
                 Port = port,
+                UseStartTls = startTls,
                 UseAuthentication = true,
                 Username = "user",
                 Password = "secret",

@@ -42,9 +42,9 @@ namespace galmezo.HTML.Mail
                 {
                     var imgSrc = imageSources[i - 1];
                     mContentIdImageMap.Add(i.ToString(), imgSrc);
-                    // Replace affects every occurrence, so a path that is a substring of a later
-                    // path also alters that later one.
-                    html = html.Replace(imgSrc, string.Format("cid:{0}", i));
+                    // Only whole src values are replaced, so a path that is part of a later path
+                    // leaves that later one alone.
+                    html = Regex.Replace(html, "(src=[\"'])" + Regex.Escape(imgSrc) + "(?![^\"'])", "${1}" + string.Format("cid:{0}", i), RegexOptions.IgnoreCase);
                 }
             }
 
@@ -79,7 +79,7 @@ namespace galmezo.HTML.Mail
         {
             if (img.ToUpper().EndsWith(".JPG"))
             {
-                return ("image/jpg");
+                return ("image/jpeg");
             }
             else if (img.ToUpper().EndsWith(".GIF"))
             {
@@ -101,11 +101,12 @@ namespace galmezo.HTML.Mail
             foreach (Match match in Regex.Matches(html, pattern, RegexOptions.IgnoreCase))
             {
                 // Group 0 holds the whole "src=..." match, and the Contains test drops it, so only
-                // the captured path in group 1 is kept.
+                // the captured path in group 1 is kept. Web addresses are no local images and stay
+                // as they are.
                 foreach (Group group in match.Groups)
                 {
                     string url = group.Captures[0].Value;
-                    if (!url.Contains("src=", StringComparison.OrdinalIgnoreCase))
+                    if (!url.Contains("src=", StringComparison.OrdinalIgnoreCase) && (!Uri.TryCreate(url, UriKind.Absolute, out Uri address) || address.IsFile))
                     {
                         imageSources.Add(url);
                     }
