@@ -44,7 +44,7 @@ namespace galmezo.HTML.Mail
                     mContentIdImageMap.Add(i.ToString(), imgSrc);
                     // Only whole src values are replaced, so a path that is part of a later path
                     // leaves that later one alone.
-                    html = Regex.Replace(html, "(src=[\"'])" + Regex.Escape(imgSrc) + "(?![^\"'])", "${1}" + string.Format("cid:{0}", i), RegexOptions.IgnoreCase);
+                    html = Regex.Replace(html, "((?i:src)=[\"'])" + Regex.Escape(imgSrc) + "(?![^\"'])", "${1}" + string.Format("cid:{0}", i));
                 }
             }
 
