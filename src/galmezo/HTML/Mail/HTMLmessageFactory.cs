@@ -24,13 +24,13 @@ namespace galmezo.HTML.Mail
             }
 
             // dictionary to convert images in mail body to to-be-linked resources
-            Dictionary<string, string> mContentIdImageMap = new Dictionary<string, string>();
+            Dictionary<string, string> contentIdImageMap = new Dictionary<string, string>();
 
             // prepare mail message
             MailMessage msg = new MailMessage();
             msg.BodyEncoding = Encoding.GetEncoding("utf-8");
-            string domain = "<" + Guid.NewGuid().ToString() + ">";
-            msg.Headers.Add("Message-ID", domain);
+            string messageId = "<" + Guid.NewGuid().ToString() + ">";
+            msg.Headers.Add("Message-ID", messageId);
 
             // get all images
             if (IncludeImages)
@@ -41,7 +41,7 @@ namespace galmezo.HTML.Mail
                 for (int i = 1; i <= imageSources.Count(); i++)
                 {
                     var imgSrc = imageSources[i - 1];
-                    mContentIdImageMap.Add(i.ToString(), imgSrc);
+                    contentIdImageMap.Add(i.ToString(), imgSrc);
                     // Only whole src values are replaced, so a path that is part of a later path
                     // leaves that later one alone.
                     html = Regex.Replace(html, "((?i:src)=[\"'])" + Regex.Escape(imgSrc) + "(?![^\"'])", "${1}" + string.Format("cid:{0}", i));
@@ -54,16 +54,16 @@ namespace galmezo.HTML.Mail
             AlternateView htmlView = AlternateView.CreateAlternateViewFromString(html, null, "text/html");
 
             // attach images
-            foreach (KeyValuePair<string, string> imageEntry in mContentIdImageMap)
+            foreach (KeyValuePair<string, string> imageEntry in contentIdImageMap)
             {
                 string mediaType = GetMediaType(imageEntry.Value);
                 // Images whose extension is not recognised keep their cid: reference but get no
                 // linked resource attached.
                 if (!String.IsNullOrEmpty(mediaType))
                 {
-                    LinkedResource logo = new LinkedResource(imageEntry.Value, mediaType);
-                    logo.ContentId = imageEntry.Key;
-                    htmlView.LinkedResources.Add(logo);
+                    LinkedResource image = new LinkedResource(imageEntry.Value, mediaType);
+                    image.ContentId = imageEntry.Key;
+                    htmlView.LinkedResources.Add(image);
                 }
             }
 
