@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Net.Mail;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -38,7 +37,7 @@ namespace galmezo.HTML.Mail
                 List<string> imageSources = GetImages(html);
                 // Content IDs are 1-based positions: the first image becomes "cid:1". A duplicate
                 // src value makes Dictionary.Add throw.
-                for (int i = 1; i <= imageSources.Count(); i++)
+                for (int i = 1; i <= imageSources.Count; i++)
                 {
                     var imgSrc = imageSources[i - 1];
                     contentIdImageMap.Add(i.ToString(), imgSrc);
