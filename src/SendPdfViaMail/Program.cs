@@ -89,7 +89,7 @@ namespace SendPdfViaMail
                 // inlezen en deserialisaeren
                 try
                 {
-                    settings = JsonSerializer.Deserialize<Settings>(System.IO.File.ReadAllText(settingsFile));
+                    settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(settingsFile));
 
                     if (!string.IsNullOrWhiteSpace(settings.FileHtmlBody))
                     {
@@ -214,7 +214,7 @@ namespace SendPdfViaMail
                             m.Body = email;
 
                             m.To.Add(new MailAddress(settings.SendErrorsTo));
-                            m.From = new MailAddress(settings.From); ;
+                            m.From = new MailAddress(settings.From);
                             m.Subject = "Error sending file";
 
                             // This error report uses System.Net.Mail on the default port, with no
@@ -262,7 +262,7 @@ namespace SendPdfViaMail
             // The file name changes each day, e.g. PdfProcessor_20240131.log, so runs on one day
             // share one file.
             string fileName = string.Format("PdfProcessor_{0:yyyyMMdd}.log", DateTime.Now.Date);
-            System.IO.File.AppendAllText(Path.Combine(LogToFolder, fileName), text);
+            File.AppendAllText(Path.Combine(LogToFolder, fileName), text);
         }
     }
 }
